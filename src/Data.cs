@@ -503,7 +503,7 @@ namespace Reports.Data
         /// whose fifteenth field is "U" or "D" are kept; every other row is skipped and does not
         /// count toward a batch. An empty file name leaves the previous batches untouched.
         /// </summary>
-        private void loadrecords(string Filename)
+        public void loadrecords(string Filename)
         {
             if (Filename != string.Empty)
             {
@@ -582,6 +582,10 @@ namespace Reports.Data
                             Rd.filler6 = filerd[13];
                             Rd.action = filerd[14];
                             nallocate.data.allocationRequest.Add(Rd);
+                            if (nallocate.data.allocationRequest.Count % batch == 0)
+                            {
+                                seri++;
+                            }
                         }
                     }
                 }
@@ -591,7 +595,7 @@ namespace Reports.Data
         /// This is the GLOBE counterpart of loadrecords. It fills variavles.db1 and stamps each
         /// batch with a token instead of a version.
         /// </summary>
-        private void loadrecords_globe(string Filename)
+        public void loadrecords_globe(string Filename)
         {
             if (Filename != string.Empty)
             {
@@ -665,6 +669,10 @@ namespace Reports.Data
                             Rd.filler6 = filerd[13];
                             Rd.action = filerd[14];
                             nallocate.data.allocationRequest.Add(Rd);
+                            if (nallocate.data.allocationRequest.Count % batch == 0)
+                            {
+                                seri++;
+                            }
                         }
                     }
                 }
@@ -950,6 +958,8 @@ namespace Reports.Data
         public string data { get; set; }
         public string Host { get; set; }
     }
+    public delegate void delReceiveWebRequest(HttpListenerContext Context);
+    public delegate void RequestEventHandler(object sender, evRequest e);
 
     
 }
