@@ -294,14 +294,14 @@ namespace Reports.Data
                     {
                         IsLogin = false;
                         if (clMessage != null) { clMessage.Invoke("Login " + Segment + " Error " + response.StatusCode + " At " + DateTime.Now.ToString("HH:mm:ss")); }
-                        nLogin = null;
+                        gLogin = null;
                     }
                 }
                 else
                 {
                     IsLogin = false;
                     if (clMessage != null) { clMessage.Invoke("Login " + Segment + " Error " + response.StatusCode + " At " + DateTime.Now.ToString("HH:mm:ss")); }
-                    nLogin = null;
+                    gLogin = null;
                 }
             }
             catch (AggregateException ar)
@@ -317,13 +317,13 @@ namespace Reports.Data
                 LogWriter.WriteLog(wx);
                 if (clMessage != null) { clMessage.Invoke("Login " + Segment + " Error " + wx.Message + " At " + DateTime.Now.ToString("HH:mm:ss")); }
                 LogWriter.WriteLog(wx);
-                nLogin = null;
+                gLogin = null;
             }
             catch (Exception ex)
             {
                 if (clMessage != null) { clMessage.Invoke("Login " + Segment + " Error " + ex.Message + " At " + DateTime.Now.ToString("HH:mm:ss")); }
                 LogWriter.WriteLog(ex);
-                nLogin = null;
+                gLogin = null;
             }
 
         }
