@@ -523,7 +523,7 @@ namespace Reports.Data
                 foreach (var m in filereb)
                 {
                     string[] filerd = m.Split(new char[] { ',' });
-                    if (filerd[14] == "U" || filerd[14] == "D")
+                    if (filerd.Length > 14 && (filerd[14] == "U" || filerd[14] == "D"))
                     {
                         if (variavles.db.HN.ContainsKey(seri))
                         {
@@ -614,7 +614,7 @@ namespace Reports.Data
                 foreach (var m in filereb)
                 {
                     string[] filerd = m.Split(new char[] { ',' });
-                    if (filerd[14] == "U" || filerd[14] == "D")
+                    if (filerd.Length > 14 && (filerd[14] == "U" || filerd[14] == "D"))
                     {
                         if (variavles.db1.HN.ContainsKey(seri))
                         {
