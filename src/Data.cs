@@ -853,9 +853,8 @@ namespace Reports.Data
             {
                 Listener.Prefixes.Add("http://" + UrlBase + ":" + port + "/");
             }
-            // The flag is set before Start, so if Start throws it still reads true.
-            IsStarted = true;
             Listener.Start();
+            IsStarted = true;
             Listener.BeginGetContext(new AsyncCallback(WebRequestCallback), Listener);
 
         }
@@ -880,9 +879,10 @@ namespace Reports.Data
         {
             if (Listener != null)
             {
-                Listener.Close();
+                HttpListener listener = Listener;
                 Listener = null;
                 IsStarted = false;
+                listener.Close();
             }
         }
 
@@ -892,9 +892,9 @@ namespace Reports.Data
         /// </summary>
         protected void WebRequestCallback(IAsyncResult result)
         {
-            // Stop sets Listener to null, which lets a callback that arrives after closing return
-            // without touching it.
-            if (Listener == null)
+            // Stop sets Listener to null before closing it, and Start may set a new one, which lets
+            // a callback of a closed listener return without touching it.
+            if (Listener != result.AsyncState)
                 return;
 
             HttpListenerContext Context = Listener.EndGetContext(result);
