@@ -63,20 +63,20 @@ namespace Reports.Data
                 {
                     // The age is measured before any re-login and recomputed after it, because
                     // GetLogin moves LoginTime only on success.
-                    TimeSpan srecd = DateTime.Now.Subtract(LoginTime);
+                    TimeSpan tokenAge = DateTime.Now.Subtract(LoginTime);
                     if (AccessToken != null)
                     {
-                        if (AccessToken != string.Empty && srecd.TotalSeconds< 32000)
+                        if (AccessToken != string.Empty && tokenAge.TotalSeconds< 32000)
                         {
                             accesstoken = AccessToken;
                         }
                         else
                         {
                             GetLogin();
-                            srecd = DateTime.Now.Subtract(LoginTime);
+                            tokenAge = DateTime.Now.Subtract(LoginTime);
                             if (AccessToken != null)
                             {
-                                if (AccessToken != string.Empty && srecd.TotalSeconds < 32000)
+                                if (AccessToken != string.Empty && tokenAge.TotalSeconds < 32000)
                                 {
                                     accesstoken = AccessToken;
                                 }
@@ -87,10 +87,10 @@ namespace Reports.Data
                     else
                     {
                         GetLogin();
-                        srecd= DateTime.Now.Subtract(LoginTime);
+                        tokenAge= DateTime.Now.Subtract(LoginTime);
                         if (AccessToken != null)
                         {
-                            if (AccessToken != string.Empty && srecd.TotalSeconds < 32000)
+                            if (AccessToken != string.Empty && tokenAge.TotalSeconds < 32000)
                             {
                                 accesstoken = AccessToken;
                             }
@@ -358,7 +358,7 @@ namespace Reports.Data
         public void GetUploadhttp(string data)
         {
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            string exp = string.Empty;
+            string reply = string.Empty;
             HttpClient httpClient = new HttpClient(new HttpClientHandler() { UseDefaultCredentials = true });
             
             httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/gzip"));
@@ -367,10 +367,10 @@ namespace Reports.Data
             httpClient.DefaultRequestHeaders.Add("Accept", "*/*");
             httpClient.DefaultRequestHeaders.Add("Accept-Encoding", "deflate");
             httpClient.DefaultRequestHeaders.Add("Connection", "keep-alive");
-            var bytearry = variavles.Zip(data);
+            var zipped = variavles.Zip(data);
             httpClient.BaseAddress = new Uri(BaseAddress);
-            ByteArrayContent bytcont = new ByteArrayContent(bytearry);
-            var post = httpClient.PostAsync(fundalloc, bytcont);
+            ByteArrayContent content = new ByteArrayContent(zipped);
+            var post = httpClient.PostAsync(fundalloc, content);
             post.Wait();
             HttpResponseMessage response = post.Result;
             MessageBox.Show(response.Content.ReadAsStringAsync().Result);
@@ -384,7 +384,7 @@ namespace Reports.Data
                         {
                             decompressionStream.CopyTo(resultStream);
                             var resultBytes = resultStream.ToArray();
-                            exp = Encoding.UTF8.GetString(resultBytes);
+                            reply = Encoding.UTF8.GetString(resultBytes);
                         }
                     }
                 }
@@ -393,7 +393,7 @@ namespace Reports.Data
                     MessageBox.Show(ed.Message);
                     LogWriter.WriteLog(ed.Message);
                 }
-                File.WriteAllText("log_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".txt", exp);
+                File.WriteAllText("log_" + DateTime.Now.ToString("ddMMyyyyHHmmssfff") + ".txt", reply);
 
             }
 
@@ -443,7 +443,7 @@ namespace Reports.Data
                 }
                 else
                 {
-                    if (clMessage != null) { clMessage.Invoke(response.StatusCode.ToString() + " " + response.StatusDescription.ToString()); }
+                    if (clMessage != null) { clMessage.Invoke(response.StatusCode.ToString() + " " + response.StatusDescription); }
                 }
             }
             catch (Exception ex)
@@ -494,9 +494,7 @@ namespace Reports.Data
         }
         public bool GetValidateData(string Data)
         {
-            bool yseno = false;
-
-            return yseno;
+            return false;
         }
         /// <summary>
         /// Rebuilds variavles.db from a comma-separated file, one request per batch. Only rows
@@ -507,7 +505,7 @@ namespace Reports.Data
         {
             if (Filename != string.Empty)
             {
-                string[] filereb = File.ReadAllLines(Filename);
+                string[] lines = File.ReadAllLines(Filename);
                 if (variavles.db == null)
                 {
                     variavles.db = new Data_batch();
@@ -520,9 +518,9 @@ namespace Reports.Data
                 int batch = Convert.ToInt32(Batch);
                 int seri = 0;
                 RequestFund nallocate = null;
-                foreach (var m in filereb)
+                foreach (var line in lines)
                 {
-                    string[] filerd = m.Split(new char[] { ',' });
+                    string[] filerd = line.Split(new char[] { ',' });
                     if (filerd.Length > 14 && (filerd[14] == "U" || filerd[14] == "D"))
                     {
                         if (variavles.db.HN.ContainsKey(seri))
@@ -599,7 +597,7 @@ namespace Reports.Data
         {
             if (Filename != string.Empty)
             {
-                string[] filereb = File.ReadAllLines(Filename);
+                string[] lines = File.ReadAllLines(Filename);
                 if (variavles.db1 == null)
                 {
                     variavles.db1 = new Data_batch_Globe();
@@ -611,9 +609,9 @@ namespace Reports.Data
                 int batch = Convert.ToInt32(Batch);
                 int seri = 0;
                 RequestFund_Globe nallocate = null;
-                foreach (var m in filereb)
+                foreach (var line in lines)
                 {
-                    string[] filerd = m.Split(new char[] { ',' });
+                    string[] filerd = line.Split(new char[] { ',' });
                     if (filerd.Length > 14 && (filerd[14] == "U" || filerd[14] == "D"))
                     {
                         if (variavles.db1.HN.ContainsKey(seri))
@@ -921,11 +919,11 @@ namespace Reports.Data
 
                 string responseString = "ERROR-10000";
                 string MsgFrom = request.UserHostAddress;
-                string xcmg = string.Empty;
+                string data = string.Empty;
                 if (request.QueryString.AllKeys.Contains("data"))
                 {
-                    xcmg = request.QueryString["data"].ToString();
-                    if (xcmg != string.Empty)
+                    data = request.QueryString["data"];
+                    if (data != string.Empty)
                     {
                         responseString = "OK";
                     }
@@ -942,7 +940,7 @@ namespace Reports.Data
 
                 evRequest ev = new evRequest();
                 ev.Host = MsgFrom;
-                ev.data = xcmg;
+                ev.data = data;
                 OnevRequest(ev);
 
             }
