@@ -8,7 +8,7 @@ using Reports.Settings;
 namespace Reports
 {
     /// <summary>
-    /// The main window: one button a job and a list of every message from FundAllocation and
+    /// The main window: one button for each action and a list of every message from FundAllocation and
     /// HttpServer.
     /// </summary>
     public class MainForm : Form
